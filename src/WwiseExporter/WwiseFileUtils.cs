@@ -32,7 +32,7 @@ namespace Stingray.WwiseExporter
 				catch
 				{
 					Console.WriteLine("Error: Failed to open file {0}.", path);
-					continue;
+					return(null);
 				}
 
                 break;

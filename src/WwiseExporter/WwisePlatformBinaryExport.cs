@@ -286,7 +286,7 @@ namespace Stingray.WwiseExporter
 			{
 				try
 				{ // Attempt to acquire exclusive write lock
-					// Same retry rule as TryOpenFile, but any non-IO failure returns at once.
+					// Same retry rule as TryOpenFile: any non-IO failure returns at once.
 					fs_out = new FileStream(dest_path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
 				}
 				catch (IOException)
@@ -476,9 +476,8 @@ namespace Stingray.WwiseExporter
 							  // before the Close() which would otherwise lock this file.
 								string error = String.Format("Error: Unable to create temporary Stingray Bank file {0}.\n", temp_file);
 								error = error + e.GetType()?.ToString() + ", " + e.Message;
-								// The error is shown but not rethrown, so the delete and move
-								// below still run.
 								System.Windows.Forms.MessageBox.Show(error, "Export error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+								throw;
 							}
 
 							// On successful export of a new file we delete the old and move the temporary over.

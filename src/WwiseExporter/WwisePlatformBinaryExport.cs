@@ -454,12 +454,6 @@ namespace Stingray.WwiseExporter
 									}
 								}
 
-								bw_out.Seek(52, System.IO.SeekOrigin.Begin);
-								bw_out.Write((byte)40);
-								bw_out.Write((byte)188);
-								bw_out.Write((byte)17);
-								bw_out.Write((byte)146);
-
 								// Close before we work on it.
 								bw_out.Close();
 								// Every handle on dest_path must be released here so SecureDelete
@@ -508,7 +502,8 @@ namespace Stingray.WwiseExporter
 			} // try
 			catch (Exception e)
 			{
-				// The using blocks have already disposed the streams by the time this runs.
+				// A source that fails to open leaves fs_out outside the using blocks, so it is closed here.
+				fs_out.Close();
 				string error = String.Format("Error: Unable to export Stingray Bank to {0}. Ensure target is writable.\n", dest_path);
 				error = error + e.GetType()?.ToString() + ", " + e.Message;
 				System.Windows.Forms.MessageBox.Show(error, "Export error", MessageBoxButtons.OK, MessageBoxIcon.Error);

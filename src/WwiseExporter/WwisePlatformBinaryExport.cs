@@ -117,9 +117,7 @@ namespace Stingray.WwiseExporter
 	//--------------------------------------------------------------------------
 		private static uint read_header_version(BinaryReader br_out)
 		{
-			var header_version = br_out.ReadUInt32();
-
-			return(header_version);
+			return(br_out.ReadUInt32());
 		}
 
 	//--------------------------------------------------------------------------

@@ -467,7 +467,7 @@ namespace Stingray.WwiseExporter
 							{ // Delete and rethrow, this handles the case that we failed
 							  // before the Close() which would otherwise lock this file.
 								string error = String.Format("Error: Unable to create temporary Stingray Bank file {0}.\n", temp_file);
-								error = error + e.GetType()?.ToString() + ", " + e.Message;
+								error = error + e.GetType().ToString() + ", " + e.Message;
 								System.Windows.Forms.MessageBox.Show(error, "Export error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 								throw;
 							}
@@ -482,7 +482,7 @@ namespace Stingray.WwiseExporter
 							catch (Exception e)
 							{
 								string error = String.Format("Error: Unable to move {0} to {1}.\n", temp_file, dest_path);
-								error = error + e.GetType()?.ToString() + ", " + e.Message;
+								error = error + e.GetType().ToString() + ", " + e.Message;
 								System.Windows.Forms.MessageBox.Show(error, "Export error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 							}
 
@@ -503,7 +503,7 @@ namespace Stingray.WwiseExporter
 				// A source that fails to open leaves fs_out outside the using blocks, so it is closed here.
 				fs_out.Close();
 				string error = String.Format("Error: Unable to export Stingray Bank to {0}. Ensure target is writable.\n", dest_path);
-				error = error + e.GetType()?.ToString() + ", " + e.Message;
+				error = error + e.GetType().ToString() + ", " + e.Message;
 				System.Windows.Forms.MessageBox.Show(error, "Export error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 		}
